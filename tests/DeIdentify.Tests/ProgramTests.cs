@@ -81,8 +81,7 @@ namespace Calvirix.Hipaa.App.DeIdentify
         public void ReadsBlockedFile()
         {
             string flat = Sample().Replace("\n", "");
-            string blocked = String.Join("\n", Enumerable.Range(0, (flat.Length + 79) / 80)
-                .Select(i => flat.Substring(i * 80, Math.Min(80, flat.Length - i * 80))));
+            string blocked = String.Join("\n", flat.Chunk(80).Select(line => new String(line)));
             Assert.Equal(0, Run(blocked, out string output));
             Assert.Equal(_masked837, Lines(output));
         }
