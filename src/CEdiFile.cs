@@ -200,163 +200,137 @@ namespace Calvirix.Hipaa.App.DeIdentify
                 }
 
             }
-            String sISA;
+            char[] sbISA = new char[106];
+            int isaLength = 0;
+            // A blocked ISA is rebuilt from the first 120 characters without
+            // line breaks, so at most 14 breaks fit (120 - 106). An unblocked
+            // ISA is the first 106 characters as they stand.
+            if (this.BlockedFile)
             {
-                char[] sbISA = new char[106];
+                for (int i = 0; i < 120; i++)
                 {
-                    int j = 0;
-                    {
-                        {
-                            {
-                                // A blocked ISA is rebuilt from the first 120 characters without
-                                // line breaks, so at most 14 breaks fit (120 - 106). An unblocked
-                                // ISA is the first 106 characters as they stand.
-                                if (this.BlockedFile)
-                                {
-                                    for (int i = 0; i < 120; i++)
-                                    {
-                                        char c = sbFirst128Char[i];
-                                        if (c == '\n' || c == '\r')
-                                            continue;
-                                        sbISA[j++] = c;
-                                        if (j == 106)
-                                            break;
-                                    }
-                                }
-                                else
-                                {
-                                    for (int i = 0; i < 106; i++)
-                                    {
-                                        sbISA[j++] = sbFirst128Char[i];
-                                    }
-                                }
-                                if (j != 106)
-                                    throw new Exception("Invalid ISA segment detected.");
-
-
-                                // file seems to have a valid ISA segment...
-                                if (new String(sbISA, 0, 3).ToUpper() != "ISA")
-                                    throw new Exception("ISA Segemnt not found in the input file");
-
-                                // Fixed ISA offsets: 3 is the element separator, 82 is ISA11, 104
-                                // is ISA16 (the component separator) and 105 is the segment
-                                // terminator. Sizes: 16 fixed fields plus 16 separators give 104,
-                                // then ISA16 and the terminator bring it to 106.
-                                this.DeDelimiter = sbISA[3];
-                                this.ComponentDeDelimiter = sbISA[104];
-                                this.SegmentDelimiter = sbISA[105];
-                                if (Char.IsLetterOrDigit(sbISA[82]))
-                                    this.RepeatingDelimiter = '\0';
-                                else
-                                    this.RepeatingDelimiter = sbISA[82];
-                                {
-                                    String s = new String(sbISA);
-                                    sISA = s;
-                                    {
-                                        {
-                                            {
-                                                {
-                                                    {
-                                                        {
-                                                            // The split includes the terminator, so the last of
-                                                            // the 17 elements is ISA16 plus the terminator,
-                                                            // which is why length 2 is expected there.
-                                                            String[] elements = sISA.Split(this.DeDelimiter);
-                                                            if (elements.Length != 17)
-                                                            {
-                                                                throw new Exception("Invalid ISA segment, incorrect number of fields.");
-                                                            }
-                                                            String fmessage = null;
-                                                            // Stops at the first field with the wrong width and
-                                                            // reports its name and actual length.
-                                                            for (int i = 0; i < 17; i++)
-                                                            {
-                                                                int len = elements[i].Length;
-                                                                switch (i)
-                                                                {
-                                                                    case 0:
-                                                                        if (len != 3)
-                                                                            fmessage = "ISA segment ID";
-                                                                        break;
-                                                                    case 1:
-                                                                        if (len != 2)
-                                                                            fmessage = "Authorization Qualifier";
-                                                                        break;
-                                                                    case 2:
-                                                                        if (len != 10)
-                                                                            fmessage = "Authorization Information";
-                                                                        break;
-                                                                    case 3:
-                                                                        if (len != 2)
-                                                                            fmessage = "Security Information Qualifier";
-                                                                        break;
-                                                                    case 4:
-                                                                        if (len != 10)
-                                                                            fmessage = "Security Information";
-                                                                        break;
-                                                                    case 5:
-                                                                        if (len != 2)
-                                                                            fmessage = "Sender Interchange ID Qualifier";
-                                                                        break;
-                                                                    case 6:
-                                                                        if (len != 15)
-                                                                            fmessage = "Sender Interchange ID";
-                                                                        break;
-                                                                    case 7:
-                                                                        if (len != 2)
-                                                                            fmessage = "Receiver Interchange ID Qualifier";
-                                                                        break;
-                                                                    case 8:
-                                                                        if (len != 15)
-                                                                            fmessage = "Receiver Interchange ID";
-                                                                        break;
-                                                                    case 9:
-                                                                        if (len != 6)
-                                                                            fmessage = "Interchange Date";
-                                                                        break;
-                                                                    case 10:
-                                                                        if (len != 4)
-                                                                            fmessage = "Interchange Time";
-                                                                        break;
-                                                                    case 11:
-                                                                        if (len != 1)
-                                                                            fmessage = "Repetition Separator";
-                                                                        break;
-                                                                    case 12:
-                                                                        if (len != 5)
-                                                                            fmessage = "Interchange Control Version Number";
-                                                                        break;
-                                                                    case 13:
-                                                                        if (len != 9)
-                                                                            fmessage = "Interchange Control Number";
-                                                                        break;
-                                                                    case 14:
-                                                                        if (len != 1)
-                                                                            fmessage = "Ack Requested flag";
-                                                                        break;
-                                                                    case 15:
-                                                                        if (len != 1)
-                                                                            fmessage = "Usage Indicator";
-                                                                        break;
-                                                                    case 16:
-                                                                        if (len != 2)
-                                                                            fmessage = "Component Element Separator";
-                                                                        break;
-                                                                }
-                                                                if (fmessage != null)
-                                                                    throw new Exception(String.Format("Invalid ISA segment, {0} has incorrect length:{1}", fmessage, len));
-                                                            }
-                                                        }
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
+                    char c = sbFirst128Char[i];
+                    if (c == '\n' || c == '\r')
+                        continue;
+                    sbISA[isaLength++] = c;
+                    if (isaLength == 106)
+                        break;
                 }
+            }
+            else
+            {
+                for (int i = 0; i < 106; i++)
+                {
+                    sbISA[isaLength++] = sbFirst128Char[i];
+                }
+            }
+            if (isaLength != 106)
+                throw new Exception("Invalid ISA segment detected.");
+
+
+            // file seems to have a valid ISA segment...
+            if (new String(sbISA, 0, 3).ToUpper() != "ISA")
+                throw new Exception("ISA Segemnt not found in the input file");
+
+            // Fixed ISA offsets: 3 is the element separator, 82 is ISA11, 104
+            // is ISA16 (the component separator) and 105 is the segment
+            // terminator. Sizes: 16 fixed fields plus 16 separators give 104,
+            // then ISA16 and the terminator bring it to 106.
+            this.DeDelimiter = sbISA[3];
+            this.ComponentDeDelimiter = sbISA[104];
+            this.SegmentDelimiter = sbISA[105];
+            if (Char.IsLetterOrDigit(sbISA[82]))
+                this.RepeatingDelimiter = '\0';
+            else
+                this.RepeatingDelimiter = sbISA[82];
+            String sISA = new String(sbISA);
+            // The split includes the terminator, so the last of
+            // the 17 elements is ISA16 plus the terminator,
+            // which is why length 2 is expected there.
+            String[] elements = sISA.Split(this.DeDelimiter);
+            if (elements.Length != 17)
+            {
+                throw new Exception("Invalid ISA segment, incorrect number of fields.");
+            }
+            String fmessage = null;
+            // Stops at the first field with the wrong width and
+            // reports its name and actual length.
+            for (int i = 0; i < 17; i++)
+            {
+                int len = elements[i].Length;
+                switch (i)
+                {
+                    case 0:
+                        if (len != 3)
+                            fmessage = "ISA segment ID";
+                        break;
+                    case 1:
+                        if (len != 2)
+                            fmessage = "Authorization Qualifier";
+                        break;
+                    case 2:
+                        if (len != 10)
+                            fmessage = "Authorization Information";
+                        break;
+                    case 3:
+                        if (len != 2)
+                            fmessage = "Security Information Qualifier";
+                        break;
+                    case 4:
+                        if (len != 10)
+                            fmessage = "Security Information";
+                        break;
+                    case 5:
+                        if (len != 2)
+                            fmessage = "Sender Interchange ID Qualifier";
+                        break;
+                    case 6:
+                        if (len != 15)
+                            fmessage = "Sender Interchange ID";
+                        break;
+                    case 7:
+                        if (len != 2)
+                            fmessage = "Receiver Interchange ID Qualifier";
+                        break;
+                    case 8:
+                        if (len != 15)
+                            fmessage = "Receiver Interchange ID";
+                        break;
+                    case 9:
+                        if (len != 6)
+                            fmessage = "Interchange Date";
+                        break;
+                    case 10:
+                        if (len != 4)
+                            fmessage = "Interchange Time";
+                        break;
+                    case 11:
+                        if (len != 1)
+                            fmessage = "Repetition Separator";
+                        break;
+                    case 12:
+                        if (len != 5)
+                            fmessage = "Interchange Control Version Number";
+                        break;
+                    case 13:
+                        if (len != 9)
+                            fmessage = "Interchange Control Number";
+                        break;
+                    case 14:
+                        if (len != 1)
+                            fmessage = "Ack Requested flag";
+                        break;
+                    case 15:
+                        if (len != 1)
+                            fmessage = "Usage Indicator";
+                        break;
+                    case 16:
+                        if (len != 2)
+                            fmessage = "Component Element Separator";
+                        break;
+                }
+                if (fmessage != null)
+                    throw new Exception(String.Format("Invalid ISA segment, {0} has incorrect length:{1}", fmessage, len));
             }
         }
     }
