@@ -24,7 +24,7 @@ namespace Calvirix.Hipaa.App.DeIdentify
         /// masks every element. ScrambleN1 keeps element 1 as it is and masks the rest.
         /// ScrambleNone leaves HL, LX and the envelope and control segments untouched.
         /// </summary>
-        private static  Dictionary<string, ScrambleFunc> SrambleFunctions = new Dictionary<string, ScrambleFunc>
+        private static Dictionary<string, ScrambleFunc> ScrambleFunctions = new Dictionary<string, ScrambleFunc>
         {
             { "BHT", ScrambleBHT},
             { "N1",  ScrambleN1},
@@ -85,9 +85,9 @@ namespace Calvirix.Hipaa.App.DeIdentify
                 // Splitting on the element separator keeps empty elements, so rejoining below
                 // restores every element at its original position.
                 String[] elements = line.Split(edi.DeDelimiter);
-                if (SrambleFunctions.ContainsKey(elements[0]))
+                if (ScrambleFunctions.ContainsKey(elements[0]))
                 {
-                    SrambleFunctions[elements[0]](elements, edi);
+                    ScrambleFunctions[elements[0]](elements, edi);
                 }
                 else
                 {
