@@ -156,20 +156,20 @@ namespace Calvirix.Hipaa.App.DeIdentify
                 this.Size = Convert.ToInt32(myOpenFile.BaseStream.Length);
 
                 int count = myOpenFile.Read(sTmp, 0, 256);
-                // EOF stays true only while leading spaces, CR and LF are skipped. Once the first
+                // Leading spaces, CR and LF are skipped. Once the first
                 // other character is seen, everything after it, line breaks included, is copied.
-                bool EOF = true;
+                bool skipLeading = true;
                 // remove begin eol/cr
                 int j = 0;
                 for (int i = 0; i < count; i++)
                 {
                     char c = sTmp[i];
-                    if (EOF)
+                    if (skipLeading)
                     {
                         if (c == ' ' || c == '\n' || c == '\r')
                             continue;
                         else
-                            EOF = false;
+                            skipLeading = false;
                     }
                     sbFirst128Char[j] = c;
                     j++;
